@@ -63,6 +63,13 @@ namespace CsharpSampleUsb
     public ListBox list;      // The Listbox control
     bool created_list;  // indicator whether the Listbox is created so far
 
+    public Listener(TabPage page, Monitoring monitor)
+    {
+      this.page = page;
+      this.monitor = monitor;
+      CreateList();
+    }
+
     /// <summary>
     /// Create List control
     /// </summary>
