@@ -258,6 +258,8 @@ namespace CsharpSampleUsb
       // Height is the outer window height, so the 64 also covers the caption, the borders and the
       // Close button row.
       tabControl1.Height = Height - tabControl1.Top - 64;
+      // Mono sizes the tab pages after the tab control's Layout event, so lay their logs out again.
+      tabControl1.PerformLayout();
       
       // Right-aligns Close: its 80 pixel width plus a 6 pixel margin gives 86, and it sits 8
       // pixels under the tab control.

@@ -68,6 +68,55 @@ namespace CsharpSampleUsb
       this.page = page;
       this.monitor = monitor;
       CreateList();
+
+      monitor.OnGetCurrentFrameNumber += new FrameNumberEventHandler(monitor_OnGetCurrentFrameNumber);
+      monitor.OnSetFrameLength += new FrameLengthDeltaEventHandler(monitor_OnSetFrameLength);
+      monitor.OnGetFrameLength += new FrameLengthEventHandler(monitor_OnGetFrameLength);
+      monitor.OnReleaseFrameLengthControl += new WordEventHandler(monitor_OnReleaseFrameLengthControl);
+      monitor.OnTakeFrameLengthControl += new WordEventHandler(monitor_OnTakeFrameLengthControl);
+      monitor.OnGetInterface += new WordEventHandler(monitor_OnGetInterface);
+      monitor.OnClassOther += new RequestEventHandler(monitor_OnClassOther);
+      monitor.OnClassEndpoint += new RequestEventHandler(monitor_OnClassEndpoint);
+      monitor.OnClassInterface += new RequestEventHandler(monitor_OnClassInterface);
+      monitor.OnClassDevice += new RequestEventHandler(monitor_OnClassDevice);
+      monitor.OnVendorOther += new RequestEventHandler(monitor_OnVendorOther);
+      monitor.OnVendorEndpoint += new RequestEventHandler(monitor_OnVendorEndpoint);
+      monitor.OnVendorInterface += new RequestEventHandler(monitor_OnVendorInterface);
+      monitor.OnVendorDevice += new RequestEventHandler(monitor_OnVendorDevice);
+      monitor.OnClearFeatureToOther += new FeatureEventHandler(monitor_OnClearFeatureToOther);
+      monitor.OnClearFeatureToEndpoint += new FeatureEventHandler(monitor_OnClearFeatureToEndpoint);
+      monitor.OnClearFeatureToInterface += new FeatureEventHandler(monitor_OnClearFeatureToInterface);
+      monitor.OnClearFeatureToDevice += new FeatureEventHandler(monitor_OnClearFeatureToDevice);
+      monitor.OnSetFeatureToOther += new FeatureEventHandler(monitor_OnSetFeatureToOther);
+      monitor.OnSetFeatureToEndpoint += new FeatureEventHandler(monitor_OnSetFeatureToEndpoint);
+      monitor.OnSetFeatureToInterface += new FeatureEventHandler(monitor_OnSetFeatureToInterface);
+      monitor.OnSetFeatureToDevice += new FeatureEventHandler(monitor_OnSetFeatureToDevice);
+      monitor.OnGetStatusFromOther += new WordEventHandler(monitor_OnGetStatusFromOther);
+      monitor.OnGetStatusFromInterface += new WordEventHandler(monitor_OnGetStatusFromInterface);
+      monitor.OnGetStatusFromEndpoint += new WordEventHandler(monitor_OnGetStatusFromEndpoint);
+      monitor.OnGetStatusFromDevice += new WordEventHandler(monitor_OnGetStatusFromDevice);
+      monitor.OnResetPipe += new PipeEventHandler(monitor_OnResetPipe);
+      monitor.OnAbortPipe += new PipeEventHandler(monitor_OnAbortPipe);
+      monitor.OnSelectInterface += new SelectInterfaceEventHandler(monitor_OnSelectInterface);
+      monitor.OnSelectConfiguration += new MonitorEventHandler(monitor_OnSelectConfiguration);
+      monitor.OnControlTransfer += new MonitorEventHandler(monitor_OnControlTransfer);
+      monitor.OnIsochTransfer += new IsochTransferEventHandler(monitor_OnIsochTransfer);
+      monitor.OnGetConfiguration += new MonitorEventHandler(monitor_OnGetConfiguration);
+      monitor.OnBulkOrInterruptTransfer += new MonitorEventHandler(monitor_OnBulkOrInterruptTransfer);
+      monitor.OnSetDescriptorToInterface += new DescriptorEventHandler(monitor_OnSetDescriptorToInterface);
+      monitor.OnSetDescriptorToEndpoint += new DescriptorEventHandler(monitor_OnSetDescriptorToEndpoint);
+      monitor.OnSetDescriptorToDevice += new DescriptorEventHandler(monitor_OnSetDescriptorToDevice);
+      monitor.OnGetDescriptorFromInterface += new DescriptorEventHandler(monitor_OnGetDescriptorFromInterface);
+      monitor.OnGetDescriptorFromEndpoint += new DescriptorEventHandler(monitor_OnGetDescriptorFromEndpoint);
+      monitor.OnGetDescriptorFromDevice += new DescriptorEventHandler(monitor_OnGetDescriptorFromDevice);
+      monitor.OnQueryInterface += new MonitorEventHandler(monitor_OnQueryInterface);
+      monitor.OnQueryText += new MonitorEventHandler(monitor_OnQueryText);
+      monitor.OnQueryID += new MonitorEventHandler(monitor_OnQueryID);
+      monitor.OnSurpriseRemoval += new MonitorEventHandler(monitor_OnSurpriseRemoval);
+      monitor.OnUrb += new PacketEventHandler(monitor_OnUrb);
+      monitor.OnPacketDown += new PacketEventHandler(monitor_OnPacketDown);
+      monitor.OnPacketUp += new PacketEventHandler(monitor_OnPacketUp);
+      monitor.OnConnection += new ConnectionEventHandler(monitor_OnConnection);
     }
 
     /// <summary>
@@ -82,7 +131,7 @@ namespace CsharpSampleUsb
         list = new ListBox();
         // Lets the list take any pixel height instead of whole rows, so it can fill the page.
         list.IntegralHeight = false;
-        list.SelectionMode = SelectionMode.None;
+        list.SelectionMode = SelectionMode.One;
         page.Controls.Add(list);
         list.Location = new System.Drawing.Point(2, 4);
         // Keeps a 4 pixel margin, which Form1 keeps again on each relayout.

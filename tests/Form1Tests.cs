@@ -26,6 +26,7 @@ namespace CsharpSampleUsb.Tests
       Directory.CreateDirectory(folder);
       new Bitmap(16, 16).Save(Path.Combine(folder, "icon.png"), ImageFormat.Png);
       devices = Path.Combine(folder, "devices.txt");
+      File.WriteAllText(Path.Combine(folder, "a.traffic"), "");
       File.WriteAllText(devices,
         "# test devices\nKeyboard|1|Port_1|Maker A|KEY1|icon.png|a.traffic\nSerial|0|Port_2|Maker B|KEY2||b.traffic\n");
       Environment.SetEnvironmentVariable("USB_DEVICES_FILE", devices);
@@ -77,6 +78,89 @@ namespace CsharpSampleUsb.Tests
       File.WriteAllText(devices, "Mouse|1|Port_3|Maker C|KEY3||c.traffic\n");
       ListView list = Field<ListView>("listView1");
       Assert.True(PumpUntil(() => list.Items.Count == 1 && list.Items[0].Text == "Mouse"));
+    }
+
+    /// <summary>
+    /// Selects the first row, presses Start Monitoring and waits for the OnConnection line.
+    /// </summary>
+    ListBox StartFirst()
+    {
+      Field<ListView>("listView1").Items[0].Selected = true;
+      Field<Button>("StartMon").PerformClick();
+      ListBox log = (ListBox)Field<TabControl>("tabControl1").TabPages[0].Controls[0];
+      Assert.True(PumpUntil(() => log.Items.Count >= 1));
+      return log;
+    }
+
+    [Fact]
+    public void StartMonitoringLogsEachEvent()
+    {
+      string traffic = Path.Combine(folder, "a.traffic");
+      string header = "00C083ED8A49DA0124000000000000000000000000000000010000000000000000000000";
+      File.WriteAllText(traffic, "OnGetDescriptorFromDevice 0 1 0\nOnUrb 0011\nOnUrb " + header + "\nOnBulkOrInterruptTransfer\n");
+      ListBox log = StartFirst();
+
+      TabControl tabs = Field<TabControl>("tabControl1");
+      Assert.Equal("Keyboard", tabs.TabPages[0].Text);
+      Assert.True(Field<ListView>("listView1").Items[0].Font.Bold);
+      Assert.True(PumpUntil(() => log.Items.Count >= 4));
+      File.AppendAllText(traffic, "OnResetPipe 7\n");
+      Assert.True(PumpUntil(() => log.Items.Count >= 5));
+      Assert.Equal(log.Items.Count - 1, log.SelectedIndex);
+      string[] lines = log.Items.Cast<string>().ToArray();
+      Assert.All(lines, line => Assert.Matches(@"^\d\d\D\d\d\D\d{4} \d\d:\d\d:\d\d\.\d\d\| On\w+$", line));
+      Assert.Equal(new[] { "OnConnection", "OnGetDescriptorFromDevice", "OnUrb", "OnBulkOrInterruptTransfer", "OnResetPipe" },
+        lines.Select(line => line.Substring(line.IndexOf("| ") + 2)));
+    }
+
+    [Fact]
+    public void StartMonitoringWithoutSelectionOpensNoTab()
+    {
+      Field<Button>("StartMon").PerformClick();
+      Assert.Empty(Field<TabControl>("tabControl1").TabPages);
+    }
+
+    [Fact]
+    public void StopMonitoringDisconnectsAndClosesTheTab()
+    {
+      StartFirst();
+      object entry = Field<System.Collections.ArrayList>("CurrentMonitors")[0];
+      hhdusbmcLib.Monitoring monitor = (hhdusbmcLib.Monitoring)entry.GetType().GetField("monitor").GetValue(entry);
+
+      Field<Button>("StopMon").PerformClick();
+      Assert.Empty(Field<TabControl>("tabControl1").TabPages);
+      Assert.False(Field<ListView>("listView1").Items[0].Font.Bold);
+      Assert.Null(monitor.ConnectedDevice);
+    }
+
+    [Fact]
+    public void ClearLogEmptiesTheTabsLog()
+    {
+      ListBox log = StartFirst();
+      Field<Button>("ClearLog").PerformClick();
+      Assert.Empty(log.Items);
+    }
+
+    [Fact]
+    public void LayoutFollowsTheWindowSize()
+    {
+      ListBox log = StartFirst();
+      form.Size = new Size(form.Width + 200, form.Height + 100);
+      Application.DoEvents();
+
+      TabControl tabs = Field<TabControl>("tabControl1");
+      Assert.Equal(form.ClientSize.Width - 16, Field<ListView>("listView1").Width);
+      Assert.Equal(form.ClientSize.Width - 16, tabs.Width);
+      Assert.Equal(tabs.TabPages[0].ClientSize.Width - 4, log.Width);
+      Assert.Equal(tabs.TabPages[0].ClientSize.Height - 4, log.Height);
+      Assert.Equal(new Point(form.ClientSize.Width - 86, tabs.Bottom + 8), Field<Button>("CloseButton").Location);
+    }
+
+    [Fact]
+    public void CloseEndsTheProgram()
+    {
+      Field<Button>("CloseButton").PerformClick();
+      Assert.True(form.IsDisposed);
     }
   }
 }

@@ -5,9 +5,12 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
+using System.Threading;
 
 namespace hhdusbmcLib
 {
@@ -46,22 +49,143 @@ namespace hhdusbmcLib
     internal string Traffic;
   }
 
+  public delegate void MonitorEventHandler(DateTime time);
+  public delegate void FrameNumberEventHandler(DateTime time, uint FrameNumber);
+  public delegate void FrameLengthDeltaEventHandler(DateTime time, int FrameLengthDelta);
+  public delegate void FrameLengthEventHandler(DateTime time, uint FrameLength, uint FrameNumber);
+  public delegate void WordEventHandler(DateTime time, ushort Value);
+  public delegate void RequestEventHandler(DateTime time, byte RequestTypeReservedBits,
+    byte Request, ushort Value, ushort Index);
+  public delegate void FeatureEventHandler(DateTime time, ushort FeatureSelector, ushort Index);
+  public delegate void PipeEventHandler(DateTime time, ulong PipeHandle);
+  public delegate void SelectInterfaceEventHandler(DateTime time, uint InterfaceNumber, byte AlternateSetting);
+  public delegate void IsochTransferEventHandler(DateTime time,
+    uint nTransferFlags, uint StartFrame, uint NumberOfPackets, uint ErrorCount);
+  public delegate void DescriptorEventHandler(DateTime time, byte Index, byte DescriptorType,
+    ushort LanguageId);
+  public delegate void PacketEventHandler(DateTime time, Array array);
+  public delegate void ConnectionEventHandler(DateTime time, ConnectionState cs, string Name);
+
   /// <summary>
-  /// Monitors one device.
+  /// Monitors one device: raises one event for each line of the device's traffic file,
+  /// "EventName arg1 arg2 ...", following the file as tail -f does while the device is connected.
   /// </summary>
   public class Monitoring
   {
-    public Device ConnectedDevice;
+#pragma warning disable 0067 // raised by name in RaiseLine
+    public event FrameNumberEventHandler OnGetCurrentFrameNumber;
+    public event FrameLengthDeltaEventHandler OnSetFrameLength;
+    public event FrameLengthEventHandler OnGetFrameLength;
+    public event WordEventHandler OnReleaseFrameLengthControl, OnTakeFrameLengthControl, OnGetInterface,
+      OnGetStatusFromOther, OnGetStatusFromInterface, OnGetStatusFromEndpoint, OnGetStatusFromDevice;
+    public event RequestEventHandler OnClassOther, OnClassEndpoint, OnClassInterface, OnClassDevice,
+      OnVendorOther, OnVendorEndpoint, OnVendorInterface, OnVendorDevice;
+    public event FeatureEventHandler OnClearFeatureToOther, OnClearFeatureToEndpoint,
+      OnClearFeatureToInterface, OnClearFeatureToDevice, OnSetFeatureToOther, OnSetFeatureToEndpoint,
+      OnSetFeatureToInterface, OnSetFeatureToDevice;
+    public event PipeEventHandler OnResetPipe, OnAbortPipe;
+    public event SelectInterfaceEventHandler OnSelectInterface;
+    public event MonitorEventHandler OnSelectConfiguration, OnControlTransfer, OnGetConfiguration,
+      OnBulkOrInterruptTransfer, OnQueryInterface, OnQueryText, OnQueryID, OnSurpriseRemoval;
+    public event IsochTransferEventHandler OnIsochTransfer;
+    public event DescriptorEventHandler OnSetDescriptorToInterface, OnSetDescriptorToEndpoint,
+      OnSetDescriptorToDevice, OnGetDescriptorFromInterface, OnGetDescriptorFromEndpoint,
+      OnGetDescriptorFromDevice;
+    public event PacketEventHandler OnUrb, OnPacketDown, OnPacketUp;
+#pragma warning restore 0067
+    public event ConnectionEventHandler OnConnection;
+
+    public volatile Device ConnectedDevice;
 
     // The second argument is a connection option that the stand-in ignores.
     public void Connect(Device device, bool option)
     {
       ConnectedDevice = device;
+      Thread thread = new Thread(() => Report(device.Traffic, () => Follow(device)));
+      thread.IsBackground = true;
+      thread.Start();
     }
 
+    /// <summary>
+    /// Stops the following without waiting for it: the handlers may be waiting on the caller's thread.
+    /// </summary>
     public void Disconnect()
     {
       ConnectedDevice = null;
+    }
+
+    void Follow(Device device)
+    {
+      Report("OnConnection", () => OnConnection?.Invoke(DateTime.UtcNow, ConnectionState.Connected, device.Name));
+      using (StreamReader reader = new StreamReader(new FileStream(device.Traffic, FileMode.Open,
+        FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)))
+      {
+        string pending = "";  // a last line not ended yet
+        while (ConnectedDevice == device)
+        {
+          string text = reader.ReadToEnd();
+          if (text.Length == 0)
+          {
+            Thread.Sleep(100);
+            continue;
+          }
+          string[] lines = (pending + text).Split('\n');
+          pending = lines[lines.Length - 1];
+          for (int i = 0; i < lines.Length - 1 && ConnectedDevice == device; i++)
+          {
+            string line = lines[i];
+            Report(line, () => RaiseLine(line));
+          }
+        }
+      }
+    }
+
+    /// <summary>
+    /// Raises the event that the line names, with its words as the handler's arguments.
+    /// </summary>
+    void RaiseLine(string line)
+    {
+      string[] words = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+      if (words.Length == 0)
+        return;
+      FieldInfo field = typeof(Monitoring).GetField(words[0], BindingFlags.NonPublic | BindingFlags.Instance);
+      if (field == null)
+        throw new ArgumentException("no such event");
+      ParameterInfo[] parameters = field.FieldType.GetMethod("Invoke").GetParameters();
+      object[] args = new object[parameters.Length];
+      args[0] = DateTime.UtcNow;
+      for (int i = 1; i < args.Length; i++)
+        args[i] = Argument(words[i], parameters[i].ParameterType);
+      ((Delegate)field.GetValue(this))?.DynamicInvoke(args);
+    }
+
+    static object Argument(string word, Type type)
+    {
+      if (type == typeof(Array))
+      {
+        byte[] bytes = new byte[word.Length / 2];
+        for (int i = 0; i < bytes.Length; i++)
+          bytes[i] = byte.Parse(word.Substring(2 * i, 2), NumberStyles.HexNumber);
+        return bytes;
+      }
+      if (type.IsEnum)
+        return Enum.Parse(type, word);
+      return Convert.ChangeType(word, type, CultureInfo.InvariantCulture);
+    }
+
+    /// <summary>
+    /// A failure ends that one event only, as a COM event source ignores a sink's failure.
+    /// </summary>
+    static void Report(string what, Action raise)
+    {
+      try
+      {
+        raise();
+      }
+      catch (Exception e)
+      {
+        Console.Error.WriteLine(what + ": " + e.GetBaseException().Message);
+      }
     }
   }
 
