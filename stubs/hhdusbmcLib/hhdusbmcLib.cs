@@ -176,7 +176,7 @@ namespace hhdusbmcLib
     /// <summary>
     /// A failure ends that one event only, as a COM event source ignores a sink's failure.
     /// </summary>
-    static void Report(string what, Action raise)
+    internal static void Report(string what, Action raise)
     {
       try
       {
@@ -245,22 +245,12 @@ namespace hhdusbmcLib
     }
 
     /// <summary>
-    /// Calls every sink from the watcher's thread; a failing sink is reported and passed over,
-    /// as a COM event source ignores it.
+    /// Calls every sink from the watcher's thread.
     /// </summary>
     void Notify()
     {
       foreach (_IUsbMonitorEvents sink in sinks.ToArray())
-      {
-        try
-        {
-          sink.OnChange();
-        }
-        catch (Exception e)
-        {
-          Console.Error.WriteLine(e);
-        }
-      }
+        Monitoring.Report("OnChange", sink.OnChange);
     }
 
     public void FindConnectionPoint(ref Guid riid, out IConnectionPoint ppCP)
