@@ -43,6 +43,8 @@ namespace CsharpSampleUsb
     private System.Windows.Forms.Button CloseButton;
     private UsbMonitor mc = null;          // UsbMonitor object
     private ArrayList CurrentMonitors;    // Array of current monitors
+    private IConnectionPoint cp;          // where this form is advised as the event sink
+    private int cookie;                   // the advise cookie, for Unadvise
     private delegate void RefreshDevicesInMainThreadDelegate();
 
     /// <summary>
@@ -78,9 +80,7 @@ namespace CsharpSampleUsb
 
       // Refill the list with device information
       RefreshDevices();
-      int cookie;
       IConnectionPointContainer cpc = (IConnectionPointContainer)mc;
-      IConnectionPoint cp;
       Guid guid = typeof(hhdusbmcLib._IUsbMonitorEvents).GUID;
       cpc.FindConnectionPoint(ref guid, out cp);
       // Registers this form as the _IUsbMonitorEvents sink, so the component calls OnChange when
@@ -107,6 +107,9 @@ namespace CsharpSampleUsb
     {
       if (disposing)
       {
+        // Stops the component calling OnChange on the disposed form.
+        if (cp != null)
+          cp.Unadvise(cookie);
         if (components != null)
         {
           components.Dispose();
@@ -176,13 +179,17 @@ namespace CsharpSampleUsb
       // 
       this.ColName.Text = "Name";
       // 
+      // Present
+      // 
+      this.Present.Text = "Connected";
+      // 
       // Location
       // 
       this.Location.Text = "Port";
       // 
       // Manufacturer
       // 
-      this.Manufacturer.Text = "Connected";
+      this.Manufacturer.Text = "Manufacturer";
       // 
       // Key
       // 
@@ -348,12 +355,12 @@ namespace CsharpSampleUsb
         hhdusbmcLib.Device device = monitoring.monitor.ConnectedDevice;
         if (device != null)
         {
-          string name = device.Name;
+          string key = device.Key;
 
           foreach (ListViewItem item in listView1.Items)
           {
-            // Matches on the Name column, so with duplicate names only the first row is reset.
-            if (item.SubItems[0].Text == name)
+            // Matches on the Device Key column, which tells apart devices of the same name.
+            if (item.SubItems[4].Text == key)
             {
               item.Tag = false;
               item.Font = DefaultFont;
@@ -374,7 +381,7 @@ namespace CsharpSampleUsb
     /// </summary>
     private void RefreshDevices()
     {
-      // Rebuilt rows start with Tag false, even for devices that still have a monitor open.
+      // Rebuilt rows are bold with Tag true for devices that still have a monitor open.
       listView1.Items.Clear();
 
       ImageList imageList = new ImageList();
@@ -394,13 +401,25 @@ namespace CsharpSampleUsb
           d.Key
                         };
 
-        // Count - 1 is the icon added last in this loop, or -1 while none has been added.
-        ListViewItem item = new ListViewItem(strs, imageList.Images.Count - 1);
+        // Count - 1 is this device's icon, just added; -1 shows none.
+        ListViewItem item = new ListViewItem(strs, iconHandle.ToInt32() != 0 ? imageList.Images.Count - 1 : -1);
         item.Tag = false; // monitoring not started
+        foreach (Monitoring m in CurrentMonitors)
+        {
+          hhdusbmcLib.Device connected = m.monitor.ConnectedDevice;
+          if (connected != null && connected.Key == d.Key)
+          {
+            item.Tag = true;
+            item.Font = new Font(item.Font, item.Font.Style | FontStyle.Bold);
+          }
+        }
         listView1.Items.Add(item);
       }
 
+      ImageList oldImageList = listView1.SmallImageList;
       listView1.SmallImageList = imageList;
+      if (oldImageList != null)
+        oldImageList.Dispose();
 
       OnRefresh();
     }

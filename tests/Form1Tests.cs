@@ -80,6 +80,18 @@ namespace CsharpSampleUsb.Tests
       Assert.True(PumpUntil(() => list.Items.Count == 1 && list.Items[0].Text == "Mouse"));
     }
 
+    [Fact]
+    public void DeviceChangeKeepsAMonitoredRowMonitored()
+    {
+      StartFirst();
+      File.WriteAllText(devices, "Mouse|1|Port_3|Maker C|KEY3||c.traffic\nKeyboard|1|Port_1|Maker A|KEY1|icon.png|a.traffic\n");
+      ListView list = Field<ListView>("listView1");
+      Assert.True(PumpUntil(() => list.Items.Count == 2 && list.Items[0].Text == "Mouse"));
+      Assert.False((bool)list.Items[0].Tag);
+      Assert.True((bool)list.Items[1].Tag);
+      Assert.True(list.Items[1].Font.Bold);
+    }
+
     /// <summary>
     /// Selects the first row, presses Start Monitoring and waits for the OnConnection line.
     /// </summary>

@@ -250,7 +250,8 @@ namespace hhdusbmcLib
     void Notify()
     {
       foreach (_IUsbMonitorEvents sink in sinks.ToArray())
-        Monitoring.Report("OnChange", sink.OnChange);
+        if (sink != null)
+          Monitoring.Report("OnChange", sink.OnChange);
     }
 
     public void FindConnectionPoint(ref Guid riid, out IConnectionPoint ppCP)
@@ -269,7 +270,7 @@ namespace hhdusbmcLib
     public void EnumConnectionPoints(out IEnumConnectionPoints ppEnum) { throw new NotImplementedException(); }
     public void GetConnectionInterface(out Guid pIID) { throw new NotImplementedException(); }
     public void GetConnectionPointContainer(out IConnectionPointContainer ppCPC) { throw new NotImplementedException(); }
-    public void Unadvise(int dwCookie) { throw new NotImplementedException(); }
+    public void Unadvise(int dwCookie) { sinks[dwCookie - 1] = null; }  // keeps the other cookies' places
     public void EnumConnections(out IEnumConnections ppEnum) { throw new NotImplementedException(); }
   }
 }
