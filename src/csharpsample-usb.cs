@@ -35,7 +35,7 @@ namespace CsharpSampleUsb
     private System.Windows.Forms.ListView listView1;
     private System.Windows.Forms.ColumnHeader ColName;
     private System.Windows.Forms.ColumnHeader Present;
-    private System.Windows.Forms.ColumnHeader Location;
+    private System.Windows.Forms.ColumnHeader ColLocation;
     private System.Windows.Forms.ColumnHeader Manufacturer;
     private System.Windows.Forms.ColumnHeader Key;
     private System.Windows.Forms.Button StopMon;
@@ -130,7 +130,7 @@ namespace CsharpSampleUsb
       this.listView1 = new System.Windows.Forms.ListView();
       this.ColName = new System.Windows.Forms.ColumnHeader();
       this.Present = new System.Windows.Forms.ColumnHeader();
-      this.Location = new System.Windows.Forms.ColumnHeader();
+      this.ColLocation = new System.Windows.Forms.ColumnHeader();
       this.Manufacturer = new System.Windows.Forms.ColumnHeader();
       this.Key = new System.Windows.Forms.ColumnHeader();
       this.StopMon = new System.Windows.Forms.Button();
@@ -161,7 +161,7 @@ namespace CsharpSampleUsb
       this.listView1.Columns.AddRange(new System.Windows.Forms.ColumnHeader[] {
             this.ColName,
             this.Present,
-            this.Location,
+            this.ColLocation,
             this.Manufacturer,
             this.Key});
       this.listView1.FullRowSelect = true;
@@ -183,9 +183,9 @@ namespace CsharpSampleUsb
       // 
       this.Present.Text = "Connected";
       // 
-      // Location
+      // ColLocation
       // 
-      this.Location.Text = "Port";
+      this.ColLocation.Text = "Port";
       // 
       // Manufacturer
       // 
