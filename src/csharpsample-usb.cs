@@ -341,7 +341,7 @@ namespace CsharpSampleUsb
           Monitoring m = (Monitoring)CurrentMonitors[i];
 
           // Reference comparison: the ListBox object identifies which monitor owns this tab.
-          if (m.listener.list == (ListBox)page.Controls[0])
+          if (m.listener.list == page.Controls[0])
             break;
         }
 
@@ -442,7 +442,7 @@ namespace CsharpSampleUsb
         {
           Monitoring m = (Monitoring)CurrentMonitors[i];
 
-          if (m.listener.list == (ListBox)page.Controls[0])
+          if (m.listener.list == page.Controls[0])
           {
             list = m.listener.list;
             break;

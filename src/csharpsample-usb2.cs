@@ -394,7 +394,7 @@ namespace CsharpSampleUsb
       
       // The header read below takes 8+4+4+8+8+4 = 36 bytes, little-endian. A shorter array makes
       // BinaryReader throw EndOfStreamException.
-      System.IO.MemoryStream m = new MemoryStream(b, 0, array.Length);
+      MemoryStream m = new MemoryStream(b, 0, array.Length);
       BinaryReader r = new BinaryReader(m);
       USBPACKET p = new USBPACKET();
 

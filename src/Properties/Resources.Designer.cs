@@ -1,5 +1,3 @@
-using CsharpSampleUsb.Properties;
-
 namespace CsharpSampleUsb.Properties
 {
   [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]
